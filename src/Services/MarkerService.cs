@@ -1,3 +1,4 @@
+using System.IO;
 using System.Globalization;
 using System.Windows.Media;
 using UOAMClient.Models;
