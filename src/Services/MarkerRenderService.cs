@@ -28,7 +28,11 @@ namespace UOAMClient.Services
         private readonly Dictionary<string, BitmapImage> _iconCache = new Dictionary<string, BitmapImage>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, Label> _labelCache = new Dictionary<string, Label>();
         private readonly Dictionary<string, Border> _markerCache = new Dictionary<string, Border>();
-        private string _filterText = string.Empty;
+        /// <summary>
+        /// Static, so the filter set on the main window's renderer also holds for the overlay's
+        /// renderer that draws with the same icons.
+        /// </summary>
+        private static string _filterText = string.Empty;
         private readonly string _iconsPath;
         private readonly string _debugLogPath;
         /// <summary>
@@ -66,6 +70,25 @@ namespace UOAMClient.Services
             
             LoadIcons();
         }
+
+        /// <summary>
+        /// Draws on another canvas with the icons and marker types another renderer loaded; the
+        /// dictionaries are shared, so icon set reloads reach this renderer too.
+        /// </summary>
+        public MarkerRenderService(Canvas canvas, Dictionary<string, BitmapImage> iconCache, Dictionary<string, MarkerType> markerTypes)
+        {
+            _canvas = canvas;
+            _iconCache = iconCache;
+            _markerTypes = markerTypes;
+            _iconsPath = string.Empty;
+            _debugLogPath = AppLogPaths.Get("marker_debug.log");
+        }
+
+        /// <summary>
+        /// True when the marker's label was shown (not just kept for hovering) in the last pass.
+        /// </summary>
+        public bool HasPermanentLabel(MapMarker marker) =>
+            _labelCache.TryGetValue($"{marker.X}_{marker.Y}_{marker.Name}", out var label) && label.Visibility == Visibility.Visible;
 
         private void LogDebug(string message)
         {
@@ -168,11 +191,22 @@ namespace UOAMClient.Services
             // lines are tracked separately and are not removed by ClearMarkers.
             ClearMarkers();
 
-            // Grid rendering (1-way grid lines every 4 tiles, wraps every 8)
+            // Grid rendering (1-way grid lines every 4 tiles, wraps every 8); turning the grid off
+            // removes its lines.
             if (showGrid)
             {
                 RenderGrid(mapCenterX, mapCenterY, currentZoom, canvasWidth, canvasHeight, isTilted);
             }
+            else
+            {
+                foreach (var line in _gridLines)
+                    _canvas.Children.Remove(line);
+                _gridLines.Clear();
+            }
+
+            // Only markers drawn in this pass get bounds for hit testing.
+            foreach (var marker in categories.SelectMany(c => c.Markers))
+                marker.IconRect = Rect.Empty;
 
             LogDebug($"RenderMarkers called: currentZoom={currentZoom}, isTilted={isTilted}");
             LogDebug($"Processing {categories.Count} categories");
@@ -607,6 +641,7 @@ namespace UOAMClient.Services
             }
             Canvas.SetLeft(markerBorder, screenX);
             Canvas.SetTop(markerBorder, screenY);
+            marker.IconRect = new Rect(screenX + markerBorder.Margin.Left, screenY + markerBorder.Margin.Top, iconWidth, iconSize);
 
             // Handle label - using the shared logic for text labels
             bool shouldShowLabel = UOAMClient.Models.LabelVisibility.ShouldShowLabel(marker, category, type, showLabels);
@@ -641,8 +676,9 @@ namespace UOAMClient.Services
                 }
 
                 double labelWidth = label.ActualWidth > 0 ? label.ActualWidth : label.DesiredSize.Width;
-                double labelX = screenX - labelWidth / 2;
-                double labelY = screenY - 20;
+                // The House Icon Editor's label offsets scale with the zoom, as its icon offsets do.
+                double labelX = screenX - labelWidth / 2 + (houseSetting?.LabelOffsetX ?? 0) * currentZoom;
+                double labelY = screenY - 20 + (houseSetting?.LabelOffsetY ?? 0) * currentZoom;
 
                 // Simple boundary checking for labels - ensure no part is cut off
                 labelX = System.Math.Max(0, System.Math.Min(labelX, canvasWidth - labelWidth));
@@ -657,40 +693,49 @@ namespace UOAMClient.Services
             LogDebug($"RENDER: Processing marker '{marker.Name}' (isTilted={isTilted}, showIcon={showIcon}, ChildType={markerBorder.Child?.GetType().Name ?? "null"})");
             // A RenderTransform does not change layout, so the Border keeps its unrotated size and
             // hit area. Inside each group the scale is applied before the rotation, both about the
-            // image centre. The flat-view diamond is used only when the type's IconTiltsAndScales
-            // is false. The tilted counter-transform is used only when it is true. Any other state
-            // clears the transform, because the Image may be reused for a later marker with the
-            // same key.
+            // image centre. In flat view a type with a Flat View Transform Editor setting gets that
+            // setting; otherwise the flat-view diamond is used only when IconTiltsAndScales (the
+            // marker's own, else its type's) is false. The tilted counter-transform is used only
+            // when it is true. The House Icon Editor's skew and rotation come last. Any other
+            // state clears the transform, because the Image may be reused for a later marker with
+            // the same key.
             if (markerBorder.Child is Image markerImage)
             {
+                bool tiltsAndScales = marker.IconTiltsAndScales ?? type.IconTiltsAndScales;
+                var transformGroup = new TransformGroup();
+                if (!isTilted && showIcon && FlatViewTransformSettings.GetConfiguredTypes().Contains(marker.Type.ToLowerInvariant()))
+                {
+                    var flat = FlatViewTransformSettings.GetSetting(marker.Type);
+                    transformGroup.Children.Add(new ScaleTransform(flat.ScaleX, flat.ScaleY));
+                    transformGroup.Children.Add(new SkewTransform(flat.SkewX, flat.SkewY));
+                    transformGroup.Children.Add(new RotateTransform(flat.Rotation));
+                    transformGroup.Children.Add(new TranslateTransform(flat.OffsetX, flat.OffsetY));
+                }
                 // In non-tilted view (but not flat mode where icons remain vertical), show flattened representation per user request
                 // Only flatten icons for markers that don't opt out via IconTiltsAndScales=false (e.g. public houses)
-                if (!isTilted && showIcon && !type.IconTiltsAndScales)
+                else if (!isTilted && showIcon && !tiltsAndScales)
                 {
-                    LogDebug($"TRANSFORM: Applying flat-view transform to '{marker.Name}' (type={marker.Type}, isTilted={isTilted}, showIcon={showIcon}, IconTiltsAndScales={type.IconTiltsAndScales})");
+                    LogDebug($"TRANSFORM: Applying flat-view transform to '{marker.Name}' (type={marker.Type}, isTilted={isTilted}, showIcon={showIcon}, IconTiltsAndScales={tiltsAndScales})");
                     // 45-degree rotated square shown flat (making it appear as a diamond) at 100% size
-                    var transformGroup = new TransformGroup();
                     transformGroup.Children.Add(new ScaleTransform(1.0, 1.75));
                     transformGroup.Children.Add(new RotateTransform(-45));
-                    
-                    markerImage.RenderTransform = transformGroup;
-                    markerImage.RenderTransformOrigin = new Point(0.5, 0.5);
                 }
-                else if (isTilted && type.IconTiltsAndScales)
+                else if (isTilted && tiltsAndScales)
                 {
                     // Counter-transform: rotate 45° and compress Y so diamond icons appear as squares in tilted view.
                     // Only applies to markers with IconTiltsAndScales=true (submarket/generic markers that want to tilt)
-                    var perspTransform = new TransformGroup();
-                    perspTransform.Children.Add(new ScaleTransform(1.0, 0.5));
-                    perspTransform.Children.Add(new RotateTransform(-45));
-                    
-                    markerImage.RenderTransform = perspTransform;
-                    markerImage.RenderTransformOrigin = new Point(0.5, 0.5);
+                    transformGroup.Children.Add(new ScaleTransform(1.0, 0.5));
+                    transformGroup.Children.Add(new RotateTransform(-45));
                 }
-                else
+
+                if (houseSetting != null && (houseSetting.SkewX != 0 || houseSetting.SkewY != 0 || houseSetting.Rotation != 0))
                 {
-                    markerImage.RenderTransform = null;
+                    transformGroup.Children.Add(new SkewTransform(houseSetting.SkewX, houseSetting.SkewY));
+                    transformGroup.Children.Add(new RotateTransform(houseSetting.Rotation));
                 }
+
+                markerImage.RenderTransform = transformGroup.Children.Count > 0 ? transformGroup : null;
+                markerImage.RenderTransformOrigin = new Point(0.5, 0.5);
             }
             else if (markerBorder.Child != null)
             {
