@@ -770,7 +770,7 @@ namespace UOAMClient
                         UpdateService.ApplyPendingUpdate();
                         System.Windows.Application.Current.Shutdown();
                     }
-                    else if (userAccepted == false)
+                    else if (userAccepted == false && !promptWindow.UpdateApplied)
                     {
                         // Persist the skipped version
                         _settingsService.Settings.SkippedVersion = updateService.LatestVersion ?? "";
@@ -1376,6 +1376,9 @@ namespace UOAMClient
                     {
                         Console.WriteLine("MapRenderService initialized successfully");
                         _currentMapIndex = 0;
+                        // The renderer starts at 800x600 and loading ends after the first layout,
+                        // so it takes the canvas size here rather than waiting for a SizeChanged.
+                        _mapRenderer.Resize((int)MapCanvas.ActualWidth, (int)MapCanvas.ActualHeight);
 
                         // Initialize Marker Service
                         if (_markerService != null)
@@ -1394,9 +1397,10 @@ namespace UOAMClient
 
                         // Initialize Player Overlay Service
                         Console.WriteLine("Initializing PlayerOverlayService...");
-                        _playerOverlay = new PlayerOverlayService(MapCanvas);
+                        _playerOverlay = new PlayerOverlayService(PlayerOverlayCanvas);
                         // Clamped to the same range as the slider.
                         _playerOverlay.NameScale = Math.Clamp(_settingsService.Settings.LinkedPlayerNameScale, 0.75, 2.0);
+                        _playerOverlay.ShowPlayers = ShowLinkedPlayersMenuItem.IsChecked;
                         Console.WriteLine("PlayerOverlayService initialized successfully");
 
                         // Apply loaded UI settings to map renderer
@@ -2279,7 +2283,7 @@ namespace UOAMClient
         /// Switches to the flat view at 1/8 zoom, centers on the map, and sizes the window so the
         /// map area shows the whole map. Example: 7168 x 4096 gives 896 x 512 plus chrome.
         /// </summary>
-        private void FullMap_Click(object sender, RoutedEventArgs e)
+        private async void FullMap_Click(object sender, RoutedEventArgs e)
         {
             StopMapAutoCenter();
 
@@ -2290,8 +2294,9 @@ namespace UOAMClient
                 TiltMap_Click(TiltMapMenuItem, new RoutedEventArgs());
             }
 
-            // Set zoom to minimum (1/8) to see the full map
-            SetZoom(0.125);
+            // Set zoom to minimum (1/8) to see the full map; awaited, so the centring below renders
+            // at that zoom.
+            await SetZoomAsync(0.125);
 
             // ZOOM TO FIT THE ENTIRE MAP IN THE WINDOW
             if (MapDimensions.Dimensions.TryGetValue(_currentMapIndex, out var dims))

@@ -116,8 +116,9 @@ namespace UOAMClient.Services
                 try
                 {
                     // Only one server instance exists at a time, and it is recreated after every
-                    // connection, so links are accepted one after another.
-                    using (var server = new NamedPipeServerStream(PIPE_NAME, PipeDirection.In, 1, PipeTransmissionMode.Message, PipeOptions.Asynchronous))
+                    // connection, so links are accepted one after another. Byte mode, since the
+                    // reader is line-based and Message mode exists only on Windows.
+                    using (var server = new NamedPipeServerStream(PIPE_NAME, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
                     {
                         await server.WaitForConnectionAsync(token);
                         using (var reader = new StreamReader(server))
