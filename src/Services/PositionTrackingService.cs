@@ -49,29 +49,24 @@ namespace UOAMClient.Services
             _clientDetectionService = clientDetectionService;
         }
 
-        public void SetClient(UOClientInfo client)
-        {
-            lock (_lock)
-            {
-                if (IsTracking)
-                    UnregisterCallback();
-                _client = client;
-                if (IsTracking)
-                    RegisterCallback();
-            }
-        }
+        public void SetClient(UOClientInfo client) => ChangeRegistration(() => _client = client);
 
         /// <summary>
         /// Registers the window that receives the assistant's house messages; takes effect at once
         /// when tracking already runs.
         /// </summary>
-        public void SetCallbackWindowHandle(nint handle)
+        public void SetCallbackWindowHandle(nint handle) => ChangeRegistration(() => _callbackWindow = handle);
+
+        /// <summary>
+        /// A new client or callback window while tracking moves the assistant registration over.
+        /// </summary>
+        private void ChangeRegistration(Action change)
         {
             lock (_lock)
             {
                 if (IsTracking)
                     UnregisterCallback();
-                _callbackWindow = handle;
+                change();
                 if (IsTracking)
                     RegisterCallback();
             }

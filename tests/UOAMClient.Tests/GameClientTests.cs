@@ -11,13 +11,6 @@ namespace UOAMClient.Tests;
 /// </summary>
 public class GameClientTests
 {
-    private static async Task WaitUntil(Func<bool> condition)
-    {
-        for (int i = 0; i < 200 && !condition(); i++)
-            await Task.Delay(25);
-        Assert.True(condition());
-    }
-
     [Fact]
     public async Task PositionsFromThePluginPipeAreTracked()
     {
@@ -32,9 +25,9 @@ public class GameClientTests
         var writer = new StreamWriter(plugin, new UTF8Encoding(false)) { AutoFlush = true };
 
         await writer.WriteAsync("POSITION:1500,1200\n");
-        await WaitUntil(() => tracking.GetCurrentPosition() == (1500, 1200));
+        await Wait.Until(() => tracking.GetCurrentPosition() == (1500, 1200));
         await writer.WriteAsync("POSITION:0,0\n");
-        await WaitUntil(() => { lock (updates) return updates.Contains((0, 0)); });
+        await Wait.Until(() => { lock (updates) return updates.Contains((0, 0)); });
 
         Assert.Null(tracking.GetCurrentPosition());
         lock (updates)

@@ -47,13 +47,6 @@ public class UOAMClientServiceTests : IDisposable
         return client;
     }
 
-    private static async Task WaitUntil(Func<bool> condition)
-    {
-        for (int i = 0; i < 200 && !condition(); i++)
-            await Task.Delay(25);
-        Assert.True(condition());
-    }
-
     [Fact]
     public async Task LinkedPlayersSeeEachOthersMoves()
     {
@@ -65,8 +58,8 @@ public class UOAMClientServiceTests : IDisposable
         bob.ReportPosition(1500, 1200);
         alice.ReportPosition(300, 400);
 
-        await WaitUntil(() => alice.Players.TryGetValue("Bob", out var b) && b.X == 1500 && b.Y == 1200);
-        await WaitUntil(() => bob.Players.TryGetValue("Alice", out var a) && a.X == 300 && a.Y == 400);
+        await Wait.Until(() => alice.Players.TryGetValue("Bob", out var b) && b.X == 1500 && b.Y == 1200);
+        await Wait.Until(() => bob.Players.TryGetValue("Alice", out var a) && a.X == 300 && a.Y == 400);
         Assert.True(aliceListChanges > 0);
         Assert.Equal("0481", alice.Players["Bob"].Color);
         Assert.True(alice.IsOwner);
@@ -98,7 +91,7 @@ public class UOAMClientServiceTests : IDisposable
 
         alice.SendChat("hello", 1153);
 
-        await WaitUntil(() => bobHeard != null);
+        await Wait.Until(() => bobHeard != null);
         Assert.Equal(("Alice", "hello", (ushort)1153), bobHeard);
         Assert.Empty(aliceHeard);
     }
@@ -108,15 +101,15 @@ public class UOAMClientServiceTests : IDisposable
     {
         var owner = await ConnectAsync("Owner");
         var bob = await ConnectAsync("Bob");
-        await WaitUntil(() => owner.Players.ContainsKey("Bob"));
+        await Wait.Until(() => owner.Players.ContainsKey("Bob"));
         List<BannedPlayer>? bans = null;
         owner.BanListReceived += (_, list) => bans = list;
 
         owner.SendBan("Bob", owner.Players["Bob"].Serial);
-        await WaitUntil(() => !bob.IsConnected);
-        await WaitUntil(() => !owner.Players.ContainsKey("Bob"));
+        await Wait.Until(() => !bob.IsConnected);
+        await Wait.Until(() => !owner.Players.ContainsKey("Bob"));
         owner.RequestBanList();
-        await WaitUntil(() => bans != null);
+        await Wait.Until(() => bans != null);
         Assert.Equal("Bob", Assert.Single(bans!).Name);
 
         Assert.False(await bob.ConnectAsync(SettingsFor("Bob")));
@@ -124,7 +117,7 @@ public class UOAMClientServiceTests : IDisposable
         owner.SendUnban("Bob", 0);
         bans = null;
         owner.RequestBanList();
-        await WaitUntil(() => bans != null);
+        await Wait.Until(() => bans != null);
         Assert.Empty(bans!);
         Assert.True(await bob.ConnectAsync(SettingsFor("Bob")));
     }
@@ -139,11 +132,11 @@ public class UOAMClientServiceTests : IDisposable
 
         bob.SendKick("Owner", 0);
 
-        await WaitUntil(() => refusal != null);
+        await Wait.Until(() => refusal != null);
         Assert.True(owner.IsConnected);
 
         owner.SendKick("Bob", 0);
-        await WaitUntil(() => !bob.IsConnected);
+        await Wait.Until(() => !bob.IsConnected);
     }
 
     [Fact]
@@ -157,7 +150,7 @@ public class UOAMClientServiceTests : IDisposable
 
         owner.SendTransferOwnership("Bob", 0);
 
-        await WaitUntil(() => ownerSide == false && bobSide == true);
+        await Wait.Until(() => ownerSide == false && bobSide == true);
         Assert.True(bob.IsOwner);
         Assert.False(owner.IsOwner);
     }
@@ -166,7 +159,7 @@ public class UOAMClientServiceTests : IDisposable
     public async Task DisconnectEmptiesPlayers()
     {
         var alice = await ConnectAsync("Alice");
-        await WaitUntil(() => alice.Players.ContainsKey("Alice"));
+        await Wait.Until(() => alice.Players.ContainsKey("Alice"));
         bool listChanged = false;
         alice.PlayersListChanged += (_, _) => listChanged = true;
 
