@@ -13,7 +13,7 @@ namespace UOAMClient.Services
         /// <summary>
         /// The class of the assistant's hidden message window (its window-message API).
         /// </summary>
-        internal const string AssistantWindowClass = "UOASSIST-TP-MSG-WND";
+        private const string AssistantWindowClass = "UOASSIST-TP-MSG-WND";
 
         // Process name to client type.
         private static readonly Dictionary<string, string> ClientProcesses = new(StringComparer.OrdinalIgnoreCase)

@@ -27,7 +27,7 @@ namespace UOAMClient.Services
 
         private const int ConnectTimeoutMs = 10000;
 
-        internal static readonly JsonSerializerOptions JsonOptions = new()
+        private static readonly JsonSerializerOptions JsonOptions = new()
         {
             PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
             DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull
@@ -321,7 +321,7 @@ namespace UOAMClient.Services
         /// <summary>
         /// Every message of the protocol; only the fields of its type are set.
         /// </summary>
-        internal sealed class UOAMMessage
+        private sealed class UOAMMessage
         {
             public string Type { get; set; } = string.Empty;
             public string? Name { get; set; }
