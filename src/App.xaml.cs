@@ -79,9 +79,10 @@ public partial class App : Application
                     if (UOAMClient.Services.LinkHandlerService.SendToRunningInstance(InitialDeepLinkUri))
                     {
                         UOAMClient.Services.DebugLogger.Log("APP", "Sent Deep Link to running instance. Exiting.");
+                        // WPF still loads StartupUri after OnStartup returns, so it is cleared
+                        // first: the forwarding copy creates no main window.
+                        StartupUri = null;
                         Shutdown();
-                        // Returning skips base.OnStartup, so the StartupUri window is never
-                        // created.
                         return;
                     }
                 }

@@ -452,6 +452,10 @@ namespace UOAMClient
                 {
                     StatusDot.Fill = System.Windows.Media.Brushes.LimeGreen;
                     StatusText.Text = "UOAM: Linked";
+                    // The server places a new player at 0,0 and only changes are reported, so the
+                    // position already known is sent at once.
+                    if (_positionTrackingService.GetCurrentPosition() is { } position)
+                        _uoamClient?.ReportPosition(position.x, position.y);
                 }
                 else if (state == UOAMConnectionState.Authenticating || state == UOAMConnectionState.Connecting)
                 {
@@ -649,6 +653,8 @@ namespace UOAMClient
             var markerDataDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data");
             _markerService = new MarkerService(markerDataDir);
             _markerService.CategoryUpdated += OnMarkerCategoryUpdated;
+            // Legacy house icon tuning moves into the Old set before the active set is first read.
+            HouseIconSetService.MigrateLegacySettingsIfNeeded();
             // Subscribed before any code path can start tracking.
             _positionTrackingService.PositionUpdated += OnPositionUpdated;
 
@@ -1623,8 +1629,10 @@ namespace UOAMClient
             if (pathDialog.ShowDialog() == true && !string.IsNullOrEmpty(pathDialog.SelectedPath))
             {
                 // Initialization runs again with the chosen path and replaces the loader and
-                // renderer fields.
+                // renderer fields. The new renderer starts at its own view, so it is brought to the
+                // window's center and zoom, as InitializeMap does at start.
                 await InitializeMapRenderingAsync(pathDialog.SelectedPath);
+                await SetZoomAsync(_currentZoom);
             }
         }
 
@@ -2613,7 +2621,10 @@ namespace UOAMClient
                 if (clientSelectionWindow.SelectedClient != null)
                 {
                     BindSelectedClient(clientSelectionWindow.SelectedClient);
-                    // Tracking starts only if it is not already running for another client.
+                    // While tracking runs, the chosen client takes over from the one tracked so
+                    // far; otherwise tracking starts for it.
+                    if (_positionTrackingService.IsTracking)
+                        _positionTrackingService.SetClient(clientSelectionWindow.SelectedClient);
                     EnsureClientTracking();
                 }
             }
@@ -3603,8 +3614,8 @@ namespace UOAMClient
             showStaticsItem.Header = "Show Icons";
             showStaticsItem.InputGestureText = "Ctrl+I";
             showStaticsItem.IsCheckable = true;
-            showStaticsItem.IsChecked = true;       // Match XAML menu
-            showStaticsItem.Click += (s, e) => ShowIcons_Click(s, e);
+            showStaticsItem.IsChecked = ShowIconsMenuItem.IsChecked;   // Match XAML menu
+            showStaticsItem.Click += (s, e) => { ShowIconsMenuItem.IsChecked = showStaticsItem.IsChecked; ShowIcons_Click(s, e); };
             mapMenu.Items.Add(showStaticsItem);
 
             contextMenu.Items.Add(mapMenu);
@@ -3852,17 +3863,15 @@ namespace UOAMClient
 
         private void ChatRoom_Click(object sender, RoutedEventArgs e)
         {
-            // Let chat work even if not connected, but show the window
-            if (_chatWindow == null || !_chatWindow.IsVisible)
+            // Let chat work even if not connected, but show the window. Closing only hides it, so
+            // the same window, with its history, is shown again.
+            if (_chatWindow == null)
             {
                 _chatWindow = new ChatWindow(_uoamClient);
                 ConfigureOwnedWindow(_chatWindow);
-                _chatWindow.Show();
             }
-            else
-            {
-                _chatWindow.Focus();
-            }
+            _chatWindow.Show();
+            _chatWindow.Focus();
         }
 
         private void BanList_Click(object sender, RoutedEventArgs e)
@@ -4066,7 +4075,9 @@ namespace UOAMClient
         {
             var window = new HouseDetectionSettingsWindow(_settingsService);
             ConfigureOwnedWindow(window);
-            window.ShowDialog();
+            // Auto-record needs the client connection, so tracking starts once it is turned on.
+            if (window.ShowDialog() == true)
+                EnsureClientTracking();
         }
 
 

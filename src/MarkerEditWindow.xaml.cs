@@ -98,8 +98,8 @@ namespace UOAMClient
             if (string.IsNullOrWhiteSpace(NameInput.Text)) { MessageBox.Show("Please enter a name."); return; }
             if (!int.TryParse(XInput.Text, out int x) || !int.TryParse(YInput.Text, out int y)) { MessageBox.Show("Invalid coordinates."); return; }
 
-            // With nothing selected the marker goes to the "Custom" category.
-            string? categoryName = CategoryInput.SelectedItem as string ?? "Custom";
+            // With nothing selected the marker goes to the "Custom.csv" category.
+            string? categoryName = CategoryInput.SelectedItem as string ?? "Custom.csv";
             var category = _markerService.GetCategory(categoryName);
 
             // Parse zoom value
@@ -124,14 +124,14 @@ namespace UOAMClient
                     IsVisible = true
                 };
 
-                if (category != null)
-                {
-                    category.Markers.Add(newMarker);
-                    // A new marker goes into a disabled category only after that category is
-                    // enabled, so it is shown.
-                    _markerService.SetCategoryEnabled(category.Name, true); // ensure it's on
-                    _markerService.SaveCategory(category.Name);
-                }
+                // A missing category (a new install has no marker file) is created as a CSV file
+                // in Data/, which the next start loads again.
+                category ??= _markerService.GetOrCreateCategory(categoryName);
+                category.Markers.Add(newMarker);
+                // A new marker goes into a disabled category only after that category is
+                // enabled, so it is shown.
+                _markerService.SetCategoryEnabled(category.Name, true); // ensure it's on
+                _markerService.SaveCategory(category.Name);
                 
                 // Remember the selected category for next time
                 if (_settingsService != null)

@@ -70,10 +70,12 @@ namespace UOAMClient
         }
 
         /// <summary>
-        /// Rebuilds the whole list on every change, which also clears the ListView selection.
+        /// Rebuilds the whole list on every change. The selected player is selected again by name,
+        /// so the owner's buttons still act on them.
         /// </summary>
         private void UpdatePlayerList()
         {
+            var selectedName = (PlayerListView.SelectedItem as UOAMPlayer)?.Name;
             _players.Clear();
             // Sorting by name for convenience
             var sorted = _uoamClient.Players.Values.OrderBy(p => p.Name);
@@ -81,6 +83,7 @@ namespace UOAMClient
             {
                 _players.Add(p);
             }
+            PlayerListView.SelectedItem = _players.FirstOrDefault(p => p.Name == selectedName);
         }
 
         private void SetOwner_Click(object sender, RoutedEventArgs e)

@@ -62,17 +62,18 @@ public partial class DrawingPanel : UserControl
         {
             _service.DocumentChanged -= Service_Changed;
             _service.HistoryChanged -= Service_Changed;
-            _service.SaveStateChanged -= Service_Changed;
+            _service.SaveStateChanged -= Service_SaveStateChanged;
         }
 
         _service = service;
         SelectedTool = tool;
         BrushSize = Math.Clamp(brushSize, 1, 128);
         SelectedColor = color;
-        // Save state changes come from the autosave thread, so every service event is posted.
+        // Save state changes come from the autosave thread, so every service event is posted. They
+        // only update the save state, so a layer name being typed is not reset.
         _service.DocumentChanged += Service_Changed;
         _service.HistoryChanged += Service_Changed;
-        _service.SaveStateChanged += Service_Changed;
+        _service.SaveStateChanged += Service_SaveStateChanged;
         ShowToolValues();
         RefreshFromService();
     }
@@ -137,6 +138,8 @@ public partial class DrawingPanel : UserControl
 
     private void Service_Changed(object? sender, EventArgs e) => Dispatcher.BeginInvoke(RefreshFromService);
 
+    private void Service_SaveStateChanged(object? sender, EventArgs e) => Dispatcher.BeginInvoke(ShowSaveState);
+
     /// <summary>
     /// Rebuilds the layer list (last layer, drawn on top, first), the undo and redo buttons and
     /// the save state from the service.
@@ -158,6 +161,13 @@ public partial class DrawingPanel : UserControl
         UndoButton.ToolTip = _service.CanUndo ? $"Undo {_service.UndoDescription}" : null;
         RedoButton.IsEnabled = _service.CanRedo;
         RedoButton.ToolTip = _service.CanRedo ? $"Redo {_service.RedoDescription}" : null;
+        ShowSaveState();
+    }
+
+    private void ShowSaveState()
+    {
+        if (_service == null)
+            return;
 
         SaveStateText.Text = _service.SaveState switch
         {
@@ -233,12 +243,8 @@ public partial class DrawingPanel : UserControl
 
     private void DeleteLayer_Click(object sender, RoutedEventArgs e)
     {
-        if (_service == null || SelectedLayerId is not Guid id)
-            return;
-        var name = _service.Document.Layers.FirstOrDefault(layer => layer.Id == id)?.Name;
-        if (MessageBox.Show(Window.GetWindow(this), $"Delete the layer \"{name}\"? Undo brings it back.", "Delete Layer",
-                MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
-            _service.DeleteLayer(id);
+        if (SelectedLayerId is Guid id)
+            _service?.DeleteLayer(id);
     }
 
     /// <summary>

@@ -164,6 +164,9 @@ namespace UOAMClient.Services
                             marker.IconFile = defaultMarkerType.Icon;
                     }
 
+                    // Each loaded type is listed with the first icon it comes with, for the edit
+                    // window's Type box.
+                    _iconMap.TryAdd(type, marker.IconFile);
                     category.Markers.Add(marker);
                 }
 
