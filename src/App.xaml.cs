@@ -205,6 +205,10 @@ public partial class App : Application
                         }
                     }
                     catch { }
+                    finally
+                    {
+                        process.Dispose();
+                    }
                 }
             }
         }

@@ -25,17 +25,25 @@ public partial class BanListWindow : Window
 
         // Ownership events may arrive off the UI thread, so the change is marshalled to the
         // dispatcher.
-        _uoamClient.OwnershipChanged += (_, isOwner) =>
+        System.EventHandler<bool> ownershipChanged = (_, isOwner) =>
         {
             Dispatcher.BeginInvoke(() =>
             {
                 LiftBanButton.Visibility = isOwner ? Visibility.Visible : Visibility.Collapsed;
             });
         };
+        _uoamClient.OwnershipChanged += ownershipChanged;
 
         // Subscribes before requesting so the reply cannot be missed.
         _uoamClient.BanListReceived += OnBanListReceived;
         _uoamClient.RequestBanList();
+
+        // The client service outlives this window, so a closed window lets go of its events.
+        Closed += (_, _) =>
+        {
+            _uoamClient.OwnershipChanged -= ownershipChanged;
+            _uoamClient.BanListReceived -= OnBanListReceived;
+        };
     }
 
     private void OnBanListReceived(object? sender, System.Collections.Generic.List<BannedPlayer> players)

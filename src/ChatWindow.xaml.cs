@@ -161,14 +161,14 @@ public partial class ChatWindow : Window
     {
         try
         {
-            // Only the first three characters are read, one hex digit per channel; shorter or
-            // non-hex input gives white.
+            // Only the first three characters are read, one hex digit per channel scaled to the full
+            // range (F gives 255); shorter or non-hex input gives white.
             if (hexColor.Length >= 3)
             {
                 int r = int.Parse(hexColor.Substring(0, 1), System.Globalization.NumberStyles.HexNumber);
                 int g = int.Parse(hexColor.Substring(1, 1), System.Globalization.NumberStyles.HexNumber);
                 int b = int.Parse(hexColor.Substring(2, 1), System.Globalization.NumberStyles.HexNumber);
-                return Color.FromRgb((byte)(r * 85 / 255), (byte)(g * 85 / 255), (byte)(b * 85 / 255));
+                return Color.FromRgb((byte)(r * 17), (byte)(g * 17), (byte)(b * 17));
             }
         }
         catch { }

@@ -33,7 +33,7 @@ namespace UOAMClient
             PopulateUoHues();
         }
 
-        private void SetControls(System.Windows.Media.Color color)
+        private void SetControls(System.Windows.Media.Color color, bool writeHex = true)
         {
             // Suppresses the slider and hex handlers while the controls are rewritten, which would
             // otherwise recurse.
@@ -44,7 +44,7 @@ namespace UOAMClient
             AlphaSlider.Value = color.A;
             // Opaque colours show six digits, others eight with alpha first; half-transparent red
             // shows #80FF0000.
-            HexInput.Text     = color.A == 255 ? $"#{color.R:X2}{color.G:X2}{color.B:X2}" : $"#{color.A:X2}{color.R:X2}{color.G:X2}{color.B:X2}";
+            if (writeHex) HexInput.Text = color.A == 255 ? $"#{color.R:X2}{color.G:X2}{color.B:X2}" : $"#{color.A:X2}{color.R:X2}{color.G:X2}{color.B:X2}";
             _updating = false;
             UpdatePreview();
         }
@@ -60,14 +60,14 @@ namespace UOAMClient
         {
             if (_updating) return;
             var s = HexInput.Text.Trim().TrimStart('#');
-            // Partial input is ignored until it is exactly 6 or 8 hex digits; a valid entry is
-            // then rewritten in canonical form, so "ff8000" becomes "#FF8000".
+            // Partial input is ignored until it is exactly 6 or 8 hex digits. The box keeps what was
+            // typed, so six digits can be followed by two more for the eight-digit form.
             if ((s.Length != 6 && s.Length != 8) || !uint.TryParse(s, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out uint val)) return;
             // Six digits give an opaque colour; eight are read as AARRGGBB.
             _selectedColor = s.Length == 6
                 ? System.Windows.Media.Color.FromRgb((byte)(val >> 16), (byte)(val >> 8), (byte)val)
                 : System.Windows.Media.Color.FromArgb((byte)(val >> 24), (byte)(val >> 16), (byte)(val >> 8), (byte)val);
-            SetControls(_selectedColor);
+            SetControls(_selectedColor, writeHex: false);
         }
 
         private void UpdatePreview()

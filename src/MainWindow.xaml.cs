@@ -1822,6 +1822,9 @@ namespace UOAMClient
             DrawingPanel.Visibility = _drawMode ? Visibility.Visible : Visibility.Collapsed;
             DrawingPanelSplitter.Visibility = _drawMode ? Visibility.Visible : Visibility.Collapsed;
             DrawingSplitterColumn.Width = _drawMode ? new GridLength(5) : new GridLength(0);
+            // The open panel's width, as the splitter left it, is kept before the column collapses.
+            if (DrawingPanelColumn.Width.Value > 0)
+                _settingsService.Settings.DrawingPanelWidth = DrawingPanelColumn.Width.Value;
             DrawingPanelColumn.Width = _drawMode
                 ? new GridLength(Math.Clamp(_settingsService.Settings.DrawingPanelWidth, 230, 520))
                 : new GridLength(0);
@@ -3416,7 +3419,8 @@ namespace UOAMClient
             double latitude = ((y - centerY) * 360.0) / mapHeight;
 
             // For display purposes, show as RunUO-style coordinates
-            if (longitude > 180) longitude = 360 - longitude;
+            // Past 180 degrees east a place is read as west of the origin.
+            if (longitude > 180) longitude -= 360;
 
             // Convert to degrees, minutes, seconds format
             int latDegrees = (int)Math.Abs(longitude);

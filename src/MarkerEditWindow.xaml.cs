@@ -153,7 +153,13 @@ namespace UOAMClient
                 _targetMarker.MinimumZoom = minZoom;
                 _targetMarker.IconTiltsAndScales = iconTiltsAndScales;
 
-                if (category != null) _markerService.SaveCategory(category.Name);
+                // The edits are saved to the category that holds the marker. A category picked in
+                // the box moves the marker there, and MoveMarker saves both files.
+                var ownCategory = _markerService.GetCategories().FirstOrDefault(c => c.Markers.Contains(_targetMarker));
+                if (ownCategory != null && category != null && CategoryInput.SelectedItem != null && ownCategory != category)
+                    _markerService.MoveMarker(_targetMarker, ownCategory.Name, category.Name);
+                else if ((ownCategory ?? category) is { } savedCategory)
+                    _markerService.SaveCategory(savedCategory.Name);
             }
 
             DialogResult = true;

@@ -1,3 +1,4 @@
+using System.Globalization;
 using UOAMClient.Models;
 
 namespace UOAMClient
@@ -39,7 +40,7 @@ namespace UOAMClient
 
         /// <summary>
         /// Powers of two are exact in a double, so these cases match exactly. Other values print up
-        /// to three decimals, e.g. 1.5 gives "1.5x".
+        /// to three decimals with a '.', e.g. 1.5 gives "1.5x", as MarkerSearchMatcher finds them.
         /// </summary>
         public string ZoomDisplay => ZoomValue switch
         {
@@ -50,7 +51,7 @@ namespace UOAMClient
             2.0 => "2x",
             4.0 => "4x",
             8.0 => "8x",
-            _ => $"{ZoomValue:0.###}x"
+            _ => $"{ZoomValue.ToString("0.###", CultureInfo.InvariantCulture)}x"
         };
     }
 }

@@ -43,6 +43,7 @@ namespace UOAMClient
             timer.Interval = TimeSpan.FromMilliseconds(500);
             timer.Tick += (s, e) => UpdateColorPreview();
             timer.Start();
+            Closed += (s, e) => timer.Stop();
         }
 
         private void UpdateConnectionButtonState()

@@ -34,7 +34,7 @@ namespace UOAMClient
             UpdateAdminPanelVisibility();
             // The handler ignores isOwner and re-reads IsOwner. It posts to the Dispatcher because
             // AdminPanel may only be touched on the UI thread.
-            _uoamClient.OwnershipChanged += (_, isOwner) =>
+            EventHandler<bool> ownershipChanged = (_, isOwner) =>
             {
                 // Ensure UI update is on Dispatcher
                 Dispatcher.BeginInvoke(new Action(() =>
@@ -42,10 +42,19 @@ namespace UOAMClient
                     UpdateAdminPanelVisibility();
                 }));
             };
+            _uoamClient.OwnershipChanged += ownershipChanged;
 
-            _uoamClient.PlayersListChanged += (_, _) =>
+            EventHandler playersListChanged = (_, _) =>
             {
                 SchedulePlayerListUpdate();
+            };
+            _uoamClient.PlayersListChanged += playersListChanged;
+
+            // The client service outlives this window, so a closed window lets go of its events.
+            Closed += (_, _) =>
+            {
+                _uoamClient.OwnershipChanged -= ownershipChanged;
+                _uoamClient.PlayersListChanged -= playersListChanged;
             };
         }
 

@@ -7,9 +7,9 @@ namespace UOAMClient.Models
     public static class HouseFootprints
     {
         /// <summary>
-        /// Keys are lowercase, and the comparer ignores case anyway. In the fallback passes, the
-        /// first matching key in enumeration order wins, so the order of entries can change the
-        /// result.
+        /// Keys are lowercase, and the comparer ignores case anyway. In the contained-key pass the
+        /// longest matching key wins; in the word pass the first matching key in enumeration order
+        /// wins, so the order of entries can change that result.
         /// </summary>
         public static readonly Dictionary<string, (int Width, int Height)> Footprints = new(StringComparer.OrdinalIgnoreCase)
         {
@@ -119,12 +119,12 @@ namespace UOAMClient.Models
                 return exact;
             }
 
-            // Fallback matching: look for a key contained within the name
-            foreach (var kvp in Footprints)
+            // Fallback matching: look for a key contained within the name, longest key first
+            foreach (var kvp in Footprints.OrderByDescending(pair => pair.Key.Length))
             {
                 // For example, "large brick house (east)" contains "large brick house" and yields
                 // 14x14. Short keys such as "tower", "keep" or "cabin" match any name that
-                // contains them.
+                // contains them and no longer key.
                 if (lowerName.Contains(kvp.Key))
                 {
                     return kvp.Value;

@@ -16,7 +16,7 @@ public class ClassicUOPositionReader
     private NamedPipeServerStream? _pipeServer;
     private bool _isRunning;
     private Task? _listeningTask;
-    private readonly CancellationTokenSource _cancellationTokenSource = new();
+    private CancellationTokenSource _cancellationTokenSource = new();
     private readonly object _positionLock = new();
     private (int x, int y)? _lastPosition;
 
@@ -35,6 +35,13 @@ public class ClassicUOPositionReader
             // A second start while running keeps the existing pipe and reports success.
             if (_isRunning)
                 return true;
+
+            // Stop cancelled the last token source, so a start after Stop takes a fresh one.
+            if (_cancellationTokenSource.IsCancellationRequested)
+            {
+                _cancellationTokenSource.Dispose();
+                _cancellationTokenSource = new CancellationTokenSource();
+            }
 
             // One instance and inbound only: a single plugin connection at a time, and the plugin
             // only writes to this side.

@@ -563,6 +563,9 @@ public sealed class DrawingService : IDisposable
         var manifest = JsonSerializer.Deserialize<DrawingManifest>(manifestStream, _jsonOptions) ?? throw new InvalidDataException("The overlay manifest is empty.");
         ValidateManifest(manifest);
         var document = CreateDocument(manifest);
+        // A package exported with no layers imports none, not CreateDocument's blank layer.
+        if (manifest.Layers.Count == 0)
+            document.Layers.Clear();
         foreach (var layerManifest in manifest.Layers)
         {
             var layer = document.Layers.First(item => item.Id == layerManifest.Id);
@@ -978,7 +981,11 @@ public sealed class DrawingService : IDisposable
         _autosaveCancellation?.Dispose();
         _autosaveCancellation = new CancellationTokenSource();
         var token = _autosaveCancellation.Token;
-        _ = Task.Run(async () =>
+        _ = AutosaveAfterDelayAsync();
+
+        // Awaited on the calling thread, not the thread pool, so the save clones the document on
+        // the UI thread that edits it.
+        async Task AutosaveAfterDelayAsync()
         {
             try
             {
@@ -989,7 +996,7 @@ public sealed class DrawingService : IDisposable
             catch (OperationCanceledException)
             {
             }
-        }, token);
+        }
     }
 
     private void SetSaveState(DrawingSaveState state, string? error = null)

@@ -286,7 +286,8 @@ namespace UOAMClient.Services
                     g = (byte)(g * 255 / 31);
                     b = (byte)(b * 255 / 31);
 
-                    uint argb = ((uint)r << 16) | ((uint)g << 8) | b;
+                    // Opaque, like the fallbacks.
+                    uint argb = 0xFF000000 | ((uint)r << 16) | ((uint)g << 8) | b;
 
                     DebugLogger.Log("HUES", $"GetColor success: returning 0x{argb:X8} (R:{r}, G:{g}, B:{b})");
                     return argb;
@@ -355,7 +356,7 @@ namespace UOAMClient.Services
                 g = (byte)(g * 255 / 31);
                 b = (byte)(b * 255 / 31);
 
-                uint argb = ((uint)r << 16) | ((uint)g << 8) | b;
+                uint argb = 0xFF000000 | ((uint)r << 16) | ((uint)g << 8) | b;
 
                 DebugLogger.Log("HUES", $"GetHueColor success: returning 0x{argb:X8} (R:{r}, G:{g}, B:{b})");
                 return argb;
@@ -467,8 +468,9 @@ namespace UOAMClient.Services
                     return false;
                 }
 
-                this._huesCount = cacheData.HuesCount;
-                this._huesRange = new HuesGroup[cacheData.HuesRange.Length];
+                // Built aside and kept only once every group is read, so a cache rejected part way
+                // leaves the fields as they were.
+                var huesRange = new HuesGroup[cacheData.HuesRange.Length];
 
                 for (int i = 0; i < cacheData.HuesRange.Length; i++)
                 {
@@ -498,13 +500,15 @@ namespace UOAMClient.Services
                         };
                     }
 
-                    _huesRange[i] = new HuesGroup
+                    huesRange[i] = new HuesGroup
                     {
                         Header = cachedGroup.Header,
                         Entries = entries
                     };
                 }
 
+                this._huesCount = cacheData.HuesCount;
+                this._huesRange = huesRange;
                 // The public properties change only once every group has been rebuilt.
                 this.HuesRange = _huesRange;
                 this.HuesCount = _huesCount;

@@ -275,8 +275,9 @@ namespace UOAMClient.Services
 
                 var reader = _mapFiles[mapIndex];
                 
-                // The seek and the reads after it must not interleave with another thread on this
-                // shared reader, because LoadMapChunkAsync runs this method on the thread pool.
+                // The seek and the reads after it, statics included, must not interleave with
+                // another thread on these shared readers, because LoadMapChunkAsync runs this method
+                // on the thread pool.
                 lock (reader)
                 {
                     // Seek to block
@@ -307,10 +308,10 @@ namespace UOAMClient.Services
                             };
                         }
                     }
-                }
 
-                // Load statics for this chunk
-                LoadStaticsForChunk(mapIndex, blockX, blockY, chunk);
+                    // Load statics for this chunk
+                    LoadStaticsForChunk(mapIndex, blockX, blockY, chunk);
+                }
             }
             catch (Exception ex)
             {
@@ -530,6 +531,8 @@ namespace UOAMClient.Services
             catch (Exception ex)
             {
                 Console.WriteLine($"Error loading full map: {ex.Message}");
+                // A failed pass is shown but not cached, so the next load reads the files again.
+                return pixelBuffer;
             }
 
             // Save to cache

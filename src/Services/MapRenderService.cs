@@ -80,9 +80,12 @@ public class MapRenderService
             _fullMapWidth = width;
             _fullMapHeight = height;
             
-            // Set up a generic viewport initially
-            _viewportWidth = 800;
-            _viewportHeight = 600;
+            // Set up a generic viewport initially; a later map switch keeps the size Resize set.
+            if (_viewportWidth == 0 || _viewportHeight == 0)
+            {
+                _viewportWidth = 800;
+                _viewportHeight = 600;
+            }
             
             // Create writeable bitmap
             var viewportStart = DateTime.Now;
@@ -226,10 +229,12 @@ public class MapRenderService
 
     private void RenderViewport()
     {
-        if (_mapBitmap == null || _fullMapBuffer == null) return;
+        // Copying the bitmap, buffer and size locally keeps the buffer length, the stride and the
+        // write rectangle consistent even if Resize or Dispose changes the fields during the loop.
+        var mapBitmap = _mapBitmap;
+        var fullMapBuffer = _fullMapBuffer;
+        if (mapBitmap == null || fullMapBuffer == null) return;
 
-        // Copying the size locally keeps the buffer length, the stride and the write rectangle
-        // consistent even if Resize changes the fields during the loop.
         int viewWidth = _viewportWidth;
         int viewHeight = _viewportHeight;
 
@@ -276,9 +281,9 @@ public class MapRenderService
                     int mapIndex = (mapY * _fullMapWidth) + mapX;
                     // This second check keeps indexing safe if the loaded buffer is shorter than
                     // width times height.
-                    if (mapIndex >= 0 && mapIndex < _fullMapBuffer.Length)
+                    if (mapIndex >= 0 && mapIndex < fullMapBuffer.Length)
                     {
-                        color = _fullMapBuffer[mapIndex];
+                        color = fullMapBuffer[mapIndex];
                     }
                 }
 
@@ -299,12 +304,12 @@ public class MapRenderService
         {
             // Invoke blocks this worker until the copy finishes, so the pixels array is never
             // shared with a later render.
-            _mapBitmap.Dispatcher.Invoke(() =>
+            mapBitmap.Dispatcher.Invoke(() =>
             {
                 try
                 {
                     var rect = new System.Windows.Int32Rect(0, 0, viewWidth, viewHeight);
-                    _mapBitmap.WritePixels(rect, pixels, viewWidth * 4, 0);
+                    mapBitmap.WritePixels(rect, pixels, viewWidth * 4, 0);
                 }
                 catch (Exception writeEx)
                 {
@@ -326,8 +331,12 @@ public class MapRenderService
         // The map is reloaded only when the index actually changes.
         if (_currentMapIndex != mapIndex)
         {
+            // A map that fails to initialise leaves the old one current, so the same index can be
+            // retried.
+            int previousIndex = _currentMapIndex;
             _currentMapIndex = mapIndex;
-            await InitializeAsync(mapIndex);
+            if (!await InitializeAsync(mapIndex))
+                _currentMapIndex = previousIndex;
         }
     }
 

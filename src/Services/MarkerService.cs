@@ -1,5 +1,6 @@
 using System.IO;
 using System.Globalization;
+using System.Text.RegularExpressions;
 using System.Windows.Media;
 using UOAMClient.Models;
 
@@ -109,8 +110,9 @@ namespace UOAMClient.Services
 
         private void LoadMarkerFile(string filePath, string displayName, string description)
         {
-            // The whole file shares one try block. A non-numeric X, Y or Z throws, the file is
-            // reported and skipped, and no partial category is added.
+            // The whole file shares one try block, so a file that cannot be read is reported and
+            // skipped. A line with a non-numeric X, Y or Z is skipped on its own, so the category
+            // still loads and a later save does not replace its file with an empty one.
             try
             {
                 var category = new MarkerCategory
@@ -129,10 +131,10 @@ namespace UOAMClient.Services
 
                     // Columns are positional:
                     // X,Y,Z,Name,Type,Color,MinimumZoom,IconTiltsAndScales,ShowLabel,MultiGraphic,IconFile.
-                    // Split ignores quotes, so the quotes around the name are trimmed off below
-                    // rather than parsed.
-                    var parts = line.Split(',');
-                    if (parts.Length < 4)
+                    // Commas inside quotes do not split, so a quoted name may hold commas; the
+                    // quotes around the name are trimmed off below.
+                    var parts = Regex.Split(line, ",(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)");
+                    if (parts.Length < 4 || !int.TryParse(parts[0], out int x) || !int.TryParse(parts[1], out int y) || !int.TryParse(parts[2], out int z))
                         continue;
 
                     // Type is lower-cased so that MarkerType lookups and boat checks see one
@@ -141,9 +143,9 @@ namespace UOAMClient.Services
 
                     var marker = new MapMarker
                     {
-                        X = int.Parse(parts[0]),
-                        Y = int.Parse(parts[1]),
-                        Z = parts.Length > 2 ? int.Parse(parts[2]) : 0,
+                        X = x,
+                        Y = y,
+                        Z = z,
                         Name = parts[3].Trim('"').Trim(),
                         Type = type,
                         Color = parts.Length > 5 ? parts[5].Trim() : "white",
@@ -244,7 +246,7 @@ namespace UOAMClient.Services
             if (zoom == 8.0) return "8";
             
             // Otherwise write it as a clean number (up to 3 decimal places to keep it clean)
-            return zoom.ToString("0.###");
+            return zoom.ToString("0.###", CultureInfo.InvariantCulture);
         }
 
         /// <summary>

@@ -80,7 +80,7 @@ namespace UOAMClient.Services
                     return;
                 IsTracking = true;
 
-                // A reader cannot start again after Stop, so each tracking session has its own.
+                // Each tracking session has its own reader.
                 _pipeReader = new ClassicUOPositionReader();
                 _pipeReader.PositionUpdated += (_, position) => Report(position);
                 _ = _pipeReader.StartAsync();

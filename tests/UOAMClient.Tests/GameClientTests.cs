@@ -1,5 +1,6 @@
 using System.IO.Pipes;
 using System.Text;
+using UOAMClient.Models;
 using UOAMClient.Services;
 using Xunit;
 
@@ -37,6 +38,28 @@ public class GameClientTests
     }
 
     [Fact]
+    public async Task PositionReaderServesThePipeAgainAfterStop()
+    {
+        var reader = new ClassicUOPositionReader();
+        try
+        {
+            Assert.True(await reader.StartAsync());
+            reader.Stop();
+            Assert.True(await reader.StartAsync());
+
+            using var plugin = new NamedPipeClientStream(".", "ClassicUO_PositionAPI", PipeDirection.Out);
+            await plugin.ConnectAsync(5000);
+            var writer = new StreamWriter(plugin, new UTF8Encoding(false)) { AutoFlush = true };
+            await writer.WriteAsync("POSITION:700,800\n");
+            await Wait.Until(() => reader.GetCurrentPosition() == (700, 800));
+        }
+        finally
+        {
+            reader.Dispose();
+        }
+    }
+
+    [Fact]
     public void PickBestClientPrefersExactThenNearestThenFirst()
     {
         var loginScreen = new UOClientInfo { WindowTitle = "ClassicUO - 1.0" };
@@ -65,6 +88,9 @@ public class GameClientTests
         Assert.Equal((0x8C, false), (graphic, isPreview));
         Assert.True(MultiDetectionHelper.IsHouseGraphic(graphic));
         Assert.Equal("patio house", MultiDetectionHelper.ClassifyHouseType("large patio house"));
+        // A name with a suffix takes the longest key it holds, not the shorter "sandstone".
+        Assert.Equal((24, 24), HouseFootprints.GetFootprint("sandstone keep (east)"));
+        Assert.Equal((15, 14), HouseFootprints.GetFootprint("sandstone house with patio (south)"));
 
         // A placement preview carries the 0x4000 flag.
         Assert.Equal((0x64, true), MultiDetectionHelper.ParseMultiMessage((nint)0x4064));
