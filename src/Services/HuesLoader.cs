@@ -34,7 +34,7 @@ namespace UOAMClient.Services
         /// A group is a 4-byte header plus 8 entries of 88 bytes. Each entry is 32 colors × 2 +
         /// TableStart 2 + TableEnd 2 + 20 name bytes = 88, so one group is 708 bytes.
         /// </summary>
-        private const int HUE_GROUP_SIZE = 4 + (8 * 88);
+        private const int HUE_GROUP_SIZE = 4 + (8 * HUE_ENTRY_SIZE);
         private const int HUE_ENTRY_SIZE = 88;
 
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
@@ -383,10 +383,10 @@ namespace UOAMClient.Services
                 g = (byte)(g * 255 / 63);
                 b = (byte)(b * 255 / 31);
 
-                uint grayscale = ((uint)r << 16) | ((uint)g << 8) | b;
+                uint rgb = ((uint)r << 16) | ((uint)g << 8) | b;
 
-                DebugLogger.Log("HUES", $"GetDefaultColor success: returning 0x{grayscale:X8} (R:{r}, G:{g}, B:{b})");
-                return grayscale;
+                DebugLogger.Log("HUES", $"GetDefaultColor success: returning 0x{rgb:X8} (R:{r}, G:{g}, B:{b})");
+                return rgb;
             }
             catch (Exception ex)
             {
