@@ -171,21 +171,21 @@ public class ClassicUOPositionReader
     {
         string content = messageBuffer.ToString();
         // Example: "POSITION:1,2\nPOSI" handles one message and leaves "POSI" in the buffer.
-        int lastNewlineIndex = content.IndexOf('\n');
+        int newlineIndex = content.IndexOf('\n');
         
-        while (lastNewlineIndex >= 0)
+        while (newlineIndex >= 0)
         {
             // Trim removes a trailing '\r', so CRLF lines parse the same as LF lines; blank lines
             // are skipped.
-            string message = content.Substring(0, lastNewlineIndex).Trim();
-            content = content.Substring(lastNewlineIndex + 1);
+            string message = content.Substring(0, newlineIndex).Trim();
+            content = content.Substring(newlineIndex + 1);
             
             if (!string.IsNullOrEmpty(message))
             {
                 ProcessPositionMessage(message);
             }
             
-            lastNewlineIndex = content.IndexOf('\n');
+            newlineIndex = content.IndexOf('\n');
         }
 
         // Keep remaining incomplete data in buffer
