@@ -78,10 +78,7 @@ namespace UOAMClient.Services
                 // Load map files
                 for (int i = 0; i < 6; i++) // Maps 0-5
                 {
-                    if (await LoadMapFilesAsync(i))
-                    {
-                    }
-                    else
+                    if (!await LoadMapFilesAsync(i))
                     {
                         Console.WriteLine($"Failed to load map {i}");
                     }
@@ -155,13 +152,13 @@ namespace UOAMClient.Services
                     // Widths are tried in order and the first whose block count divides the total
                     // wins. For example, 89,915,392 bytes / 196 = 458,752 blocks; 7168/8 = 896
                     // divides that, giving a height of 458,752/896*8 = 4096.
-                    foreach(int w_pixel in widthCandidates)
+                    foreach(int candidateWidth in widthCandidates)
                     {
-                        int w_blocks = w_pixel / 8; 
-                        if (totalBlocks % w_blocks == 0)
+                        int widthBlocks = candidateWidth / 8; 
+                        if (totalBlocks % widthBlocks == 0)
                         {
-                            detectedWidth = w_pixel;
-                            detectedHeight = (int)(totalBlocks / w_blocks) * 8;
+                            detectedWidth = candidateWidth;
+                            detectedHeight = totalBlocks / widthBlocks * 8;
                             break;
                         }
                     }
@@ -172,8 +169,8 @@ namespace UOAMClient.Services
                     if (detectedWidth == 0) 
                     {
                         int fallbackHeight = _mapSizes.ContainsKey(mapIndex) ? _mapSizes[mapIndex].height : 4096;
-                        int h_blocks = fallbackHeight / 8;
-                        detectedWidth = (int)(totalBlocks / h_blocks) * 8;
+                        int heightBlocks = fallbackHeight / 8;
+                        detectedWidth = totalBlocks / heightBlocks * 8;
                         detectedHeight = fallbackHeight;
                     }
 
@@ -227,7 +224,7 @@ namespace UOAMClient.Services
                 var radarcolPath = Path.Combine(_uoDataPath, "radarcol.mul");
                 if (File.Exists(radarcolPath))
                 {
-                    Console.WriteLine($"Loading radarcol.mul form {radarcolPath}...");
+                    Console.WriteLine($"Loading radarcol.mul from {radarcolPath}...");
                     var bytes = await File.ReadAllBytesAsync(radarcolPath);
                     // Two bytes per colour, copied in the machine's byte order. Terrain IDs index
                     // from 0 and statics from 0x4000.
@@ -466,14 +463,14 @@ namespace UOAMClient.Services
                                         
                                         for (int i = 0; i < numEntries; i++)
                                         {
-                                            int offset2 = i * 7;
+                                            int recordOffset = i * 7;
                                             // Record layout: tile ID (2 bytes, little-endian), x,
                                             // y, signed z, hue (2 bytes).
-                                            ushort staticId = (ushort)(staticsData[offset2] | (staticsData[offset2 + 1] << 8));
-                                            byte x = staticsData[offset2 + 2];
-                                            byte y = staticsData[offset2 + 3];
-                                            sbyte z = (sbyte)staticsData[offset2 + 4];
-                                            ushort hue = (ushort)(staticsData[offset2 + 5] | (staticsData[offset2 + 6] << 8));
+                                            ushort staticId = (ushort)(staticsData[recordOffset] | (staticsData[recordOffset + 1] << 8));
+                                            byte x = staticsData[recordOffset + 2];
+                                            byte y = staticsData[recordOffset + 3];
+                                            sbyte z = (sbyte)staticsData[recordOffset + 4];
+                                            ushort hue = (ushort)(staticsData[recordOffset + 5] | (staticsData[recordOffset + 6] << 8));
 
                                             // Strict bounds check for local block coords
                                             if (x < 8 && y < 8)
@@ -985,7 +982,7 @@ namespace UOAMClient.Services
                     writer.Write(cache.StaticsFileTimestamp);
                     writer.Write(cache.StaidxFileTimestamp);
                     // Skip DataHash (no longer used for validation)
-                    writer.Write((int)0); // Empty string
+                    writer.Write(0); // Empty string
 
                     // Write pixel buffer efficiently in chunks
                     var pixelBuffer = cache.PixelBuffer;
