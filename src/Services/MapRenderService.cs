@@ -348,7 +348,7 @@ public class MapRenderService
         // Before a bitmap exists, the input point is returned unchanged.
         if (_mapBitmap == null) return worldPos;
 
-        return CoordinateConverter.WorldToScreen(worldPos, _mapCenter, _currentZoom, _tilt, _mapBitmap!.Width, _mapBitmap.Height);
+        return CoordinateConverter.WorldToScreen(worldPos, _mapCenter, _currentZoom, _tilt, _mapBitmap.Width, _mapBitmap.Height);
     }
 
     /// <summary>
@@ -358,7 +358,7 @@ public class MapRenderService
     {
         if (_mapBitmap == null) return screenPos;
 
-        return CoordinateConverter.ScreenToWorld(screenPos, _mapCenter, _currentZoom, _tilt, _mapBitmap!.Width, _mapBitmap.Height);
+        return CoordinateConverter.ScreenToWorld(screenPos, _mapCenter, _currentZoom, _tilt, _mapBitmap.Width, _mapBitmap.Height);
     }
 
     public void Dispose()
