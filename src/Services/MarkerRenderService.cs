@@ -307,17 +307,12 @@ namespace UOAMClient.Services
             var screenEnd = CoordinateConverter.WorldToScreen(
                 new Point(x2, y2), new Point(mapCenterX, mapCenterY), currentZoom, isTilted, canvasWidth, canvasHeight);
 
-            double screenX1 = screenStart.X;
-            double screenY1 = screenStart.Y;
-            double screenX2 = screenEnd.X;
-            double screenY2 = screenEnd.Y;
-
             var line = new Line
             {
-                X1 = screenX1,
-                Y1 = screenY1,
-                X2 = screenX2,
-                Y2 = screenY2,
+                X1 = screenStart.X,
+                Y1 = screenStart.Y,
+                X2 = screenEnd.X,
+                Y2 = screenEnd.Y,
                 Stroke = new SolidColorBrush(Color.FromArgb(isBold ? (byte)100 : (byte)50, 128, 128, 128)),
                 StrokeThickness = isBold ? 2.0 : 1.0
             };
@@ -450,7 +445,7 @@ namespace UOAMClient.Services
 
             // Calculate size - use actual GIF/icon dimensions when available
             // For houses: keep natural aspect ratio, scaled by ScaleX only
-            double iconSize = 24;
+            double iconHeight = 24;
             double iconWidth = 24;  // Width (may differ from height for wide icons like diamond)
             double offsetX = 0;
             double offsetY = 0;
@@ -494,7 +489,7 @@ namespace UOAMClient.Services
                     double userScaleX = houseSetting?.ScaleX ?? 1.0;
                     double userScaleY = houseSetting?.ScaleY ?? 1.0;
                     iconWidth = pxPerTile * userScaleX;
-                    iconSize  = iconWidth * naturalRatio * userScaleY;
+                    iconHeight = iconWidth * naturalRatio * userScaleY;
                     // User offsets are scaled with the current zoom.
                     offsetX = (houseSetting?.OffsetX ?? 0) * currentZoom;
                     offsetY = (houseSetting?.OffsetY ?? 0) * currentZoom;
@@ -513,7 +508,7 @@ namespace UOAMClient.Services
                     iconWidth = sizeWithZoom * (houseSetting?.ScaleX ?? 1.0);
                     // Height follows the image aspect ratio but is capped at 2.2× the width. An 18
                     // px wide icon with ratio 3 gets 39.6 px, not 54.
-                    iconSize  = System.Math.Min(iconWidth * naturalRatio * (houseSetting?.ScaleY ?? 1.0), iconWidth * 2.2);
+                    iconHeight = System.Math.Min(iconWidth * naturalRatio * (houseSetting?.ScaleY ?? 1.0), iconWidth * 2.2);
                     offsetX = (houseSetting?.OffsetX ?? 0) * currentZoom;
                     offsetY = (houseSetting?.OffsetY ?? 0) * currentZoom;
                 }
@@ -521,7 +516,7 @@ namespace UOAMClient.Services
             else
             {
                 // Small dot for fuzzy markers
-                iconSize = 6;
+                iconHeight = 6;
                 iconWidth = 6;
             }
 
@@ -625,7 +620,7 @@ namespace UOAMClient.Services
 
             // Update position and size
             markerBorder.Width = iconWidth;
-            markerBorder.Height = iconSize;
+            markerBorder.Height = iconHeight;
             
             // House sprites anchor at the bottom-center so the artwork's base sits on the marker point.
             // offsetX/offsetY shift the sprite on screen.
@@ -633,15 +628,15 @@ namespace UOAMClient.Services
             {
                 // Shifts left by half the width and up by the full height, so the sprite's base
                 // sits on the marker point. Other markers are centred on it.
-                markerBorder.Margin = new Thickness(-iconWidth / 2 + offsetX, -iconSize + offsetY, 0, 0);
+                markerBorder.Margin = new Thickness(-iconWidth / 2 + offsetX, -iconHeight + offsetY, 0, 0);
             }
             else
             {
-                markerBorder.Margin = new Thickness(-iconWidth / 2 + offsetX, -iconSize / 2 + offsetY, 0, 0);
+                markerBorder.Margin = new Thickness(-iconWidth / 2 + offsetX, -iconHeight / 2 + offsetY, 0, 0);
             }
             Canvas.SetLeft(markerBorder, screenX);
             Canvas.SetTop(markerBorder, screenY);
-            marker.IconRect = new Rect(screenX + markerBorder.Margin.Left, screenY + markerBorder.Margin.Top, iconWidth, iconSize);
+            marker.IconRect = new Rect(screenX + markerBorder.Margin.Left, screenY + markerBorder.Margin.Top, iconWidth, iconHeight);
 
             // Handle label - using the shared logic for text labels
             bool shouldShowLabel = UOAMClient.Models.LabelVisibility.ShouldShowLabel(marker, category, type, showLabels);
@@ -711,7 +706,7 @@ namespace UOAMClient.Services
                     transformGroup.Children.Add(new RotateTransform(flat.Rotation));
                     transformGroup.Children.Add(new TranslateTransform(flat.OffsetX, flat.OffsetY));
                 }
-                // In non-tilted view (but not flat mode where icons remain vertical), show flattened representation per user request
+                // In non-tilted view (but not flat mode where icons remain vertical), show flattened representation
                 // Only flatten icons for markers that don't opt out via IconTiltsAndScales=false (e.g. public houses)
                 else if (!isTilted && showIcon && !tiltsAndScales)
                 {
