@@ -176,7 +176,7 @@ namespace UOAMClient.Services
             };
 
             // Create the main square indicator
-            var circle = new Rectangle
+            var dot = new Rectangle
             {
                 Width = 6,
                 Height = 6,
@@ -185,9 +185,9 @@ namespace UOAMClient.Services
                 StrokeThickness = 1
             };
 
-            Canvas.SetLeft(circle, screenPos.X - 3); // Center the circle (width/2)
-            Canvas.SetTop(circle, screenPos.Y - 3); // Center the circle (height/2)
-            container.Children.Add(circle);
+            Canvas.SetLeft(dot, screenPos.X - 3); // Center the dot (width/2)
+            Canvas.SetTop(dot, screenPos.Y - 3); // Center the dot (height/2)
+            container.Children.Add(dot);
 
             // Create the name label
             var nameLabel = new TextBlock
@@ -216,17 +216,17 @@ namespace UOAMClient.Services
         {
             if (element is Canvas container)
             {
-                // Update circle position
+                // Update dot position
                 if (container.Children.Count > 0)
                 {
-                    if (container.Children[0] is Rectangle circle)
+                    if (container.Children[0] is Rectangle dot)
                     {
-                        Canvas.SetLeft(circle, screenPos.X - 3); // Center the circle
-                        Canvas.SetTop(circle, screenPos.Y - 3); // Center the circle
+                        Canvas.SetLeft(dot, screenPos.X - 3); // Center the dot
+                        Canvas.SetTop(dot, screenPos.Y - 3); // Center the dot
                         
-                        // Update circle color in case player changed color
+                        // Update dot color in case player changed color
                         var playerColor = ParseColor(player.Color);
-                        circle.Fill = new SolidColorBrush(playerColor);
+                        dot.Fill = new SolidColorBrush(playerColor);
                     }
                 }
 
@@ -304,12 +304,12 @@ namespace UOAMClient.Services
                 nameLabel.FontSize = NameFontSize;
                 nameLabel.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
 
-                if (container.Children[0] is Rectangle circle)
+                if (container.Children[0] is Rectangle dot)
                 {
-                    var centerX = Canvas.GetLeft(circle) + circle.Width / 2;
-                    var centerY = Canvas.GetTop(circle) + circle.Height / 2;
+                    var centerX = Canvas.GetLeft(dot) + dot.Width / 2;
+                    var centerY = Canvas.GetTop(dot) + dot.Height / 2;
                     Canvas.SetLeft(nameLabel, centerX - nameLabel.DesiredSize.Width / 2);
-                    Canvas.SetTop(nameLabel, centerY - circle.Height / 2 - NameOffsetAboveDot);
+                    Canvas.SetTop(nameLabel, centerY - dot.Height / 2 - NameOffsetAboveDot);
                 }
             }
         }
