@@ -91,7 +91,7 @@ public sealed class DrawingService : IDisposable
 
         var layer = Document.Layers[index];
         var previousActive = Document.ActiveLayerId;
-        var bytes = layer.Tiles.Count * 256L * 256 * 4;
+        var bytes = layer.Tiles.Count * (long)DrawingTile.ByteLength;
         Document.Layers.RemoveAt(index);
         // The active layer moves to the layer now at the removed index, or to the new last layer.
         if (Document.ActiveLayerId == layerId)
@@ -460,7 +460,7 @@ public sealed class DrawingService : IDisposable
         var previousActive = Document.ActiveLayerId;
         Document.Layers.InsertRange(insertIndex, incoming);
         Document.ActiveLayerId = incoming[^1].Id;
-        var bytes = incoming.Sum(layer => layer.Tiles.Count * 256L * 256L * 4);
+        var bytes = incoming.Sum(layer => layer.Tiles.Count * (long)DrawingTile.ByteLength);
         PushCommand(new DrawingCommand("Import overlay", bytes,
             () =>
             {
@@ -586,7 +586,7 @@ public sealed class DrawingService : IDisposable
     private static void ValidateManifest(DrawingManifest manifest)
     {
         // Only format version 1 is read.
-        if (manifest.FormatVersion != 1)
+        if (manifest.FormatVersion != DrawingDocument.CurrentFormatVersion)
             throw new InvalidDataException($"Unsupported overlay format version {manifest.FormatVersion}.");
         if (manifest.MapWidth <= 0 || manifest.MapHeight <= 0 || manifest.Layers.Count > 1000)
             throw new InvalidDataException("The overlay manifest contains invalid dimensions or too many layers.");
@@ -866,8 +866,8 @@ public sealed class DrawingService : IDisposable
     /// + 188) × 4 = 45,808. Integer division is only correct for non-negative coordinates, which
     /// InBounds ensures.
     /// </summary>
-    private static DrawingTileKey GetTileKey(int x, int y) => new(x / 256, y / 256);
-    private static int GetPixelOffset(int x, int y) => ((y % 256) * 256 + (x % 256)) * 4;
+    private static DrawingTileKey GetTileKey(int x, int y) => new(x / DrawingTile.Size, y / DrawingTile.Size);
+    private static int GetPixelOffset(int x, int y) => ((y % DrawingTile.Size) * DrawingTile.Size + (x % DrawingTile.Size)) * DrawingTile.BytesPerPixel;
     private bool InBounds(int x, int y) => x >= 0 && y >= 0 && x < Document.MapWidth && y < Document.MapHeight;
 
     /// <summary>
@@ -892,7 +892,7 @@ public sealed class DrawingService : IDisposable
     {
         // Each non-null snapshot is costed as a full 256×256 BGRA tile of 262,144 bytes. A stroke
         // across 3 tiles that existed both before and after costs 6 × 262,144 = 1,572,864 bytes.
-        var bytes = (before.Values.Count(value => value is not null) + after.Values.Count(value => value is not null)) * 256L * 256 * 4;
+        var bytes = (before.Values.Count(value => value is not null) + after.Values.Count(value => value is not null)) * (long)DrawingTile.ByteLength;
         PushCommand(new DrawingCommand(description, bytes,
             () => { var layer = FindLayer(layerId); if (layer is not null) RestoreTiles(layer, before); },
             () => { var layer = FindLayer(layerId); if (layer is not null) RestoreTiles(layer, after); }));
@@ -1015,7 +1015,7 @@ public sealed class DrawingService : IDisposable
 
     private static void EncodeTile(DrawingTile tile, Stream target)
     {
-        var bitmap = BitmapSource.Create(256, 256, 96, 96, PixelFormats.Bgra32, null, tile.Pixels, 256 * 4);
+        var bitmap = BitmapSource.Create(DrawingTile.Size, DrawingTile.Size, 96, 96, PixelFormats.Bgra32, null, tile.Pixels, DrawingTile.Size * DrawingTile.BytesPerPixel);
         var encoder = new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(bitmap));
         // Zip entry streams opened for writing cannot seek, so the PNG is encoded in memory first
@@ -1048,10 +1048,10 @@ public sealed class DrawingService : IDisposable
         var decoder = BitmapDecoder.Create(decodeSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
         var frame = EnsureBgra32(decoder.Frames[0]);
         // Every tile must be exactly 256×256; anything else fails the load.
-        if (frame.PixelWidth != 256 || frame.PixelHeight != 256)
+        if (frame.PixelWidth != DrawingTile.Size || frame.PixelHeight != DrawingTile.Size)
             throw new InvalidDataException("Overlay tiles must be 256 by 256 pixels.");
-        var pixels = new byte[256 * 256 * 4];
-        frame.CopyPixels(pixels, 256 * 4, 0);
+        var pixels = new byte[DrawingTile.ByteLength];
+        frame.CopyPixels(pixels, DrawingTile.Size * DrawingTile.BytesPerPixel, 0);
         buffer?.Dispose();
         return new DrawingTile(pixels);
     }
