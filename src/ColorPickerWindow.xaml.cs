@@ -7,7 +7,7 @@ using System.Windows.Media;
 
 namespace UOAMClient
 {
-    public partial class ColorPickerWindow : Window, System.Windows.Markup.IComponentConnector
+    public partial class ColorPickerWindow : Window
     {
         private static readonly string LogFilePath = Services.AppLogPaths.Get("colorpicker_debug.log");
         
