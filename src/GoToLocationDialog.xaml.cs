@@ -54,18 +54,18 @@ namespace UOAMClient
                 Y = yCoord;
                 DialogResult = true;
             }
-            else if (this.TryParseLatLong(out int xCoord2, out int yCoord2))
+            else if (this.TryParseLatLong(out int latLongX, out int latLongY))
             {
-                X = xCoord2;
-                Y = yCoord2;
+                X = latLongX;
+                Y = latLongY;
                 DialogResult = true;
             }
             else if (!string.IsNullOrEmpty(this.LocationTextBox.Text) &&
                      this.LocationTextBox.Text != "Enter location name here..." &&
-                     this.TryParseLocation(this.LocationTextBox.Text, out int xCoord3, out int yCoord3))
+                     this.TryParseLocation(this.LocationTextBox.Text, out int locationX, out int locationY))
             {
-                X = xCoord3;
-                Y = yCoord3;
+                X = locationX;
+                Y = locationY;
                 DialogResult = true;
             }
             else
@@ -111,8 +111,8 @@ namespace UOAMClient
                             lonDeg >= 0 && lonDeg <= 180 && lonMin >= 0 && lonMin < 60)
                         {
                             // Minutes become fractions of a degree, so 30' adds 0.5.
-                            double latitude = (double)latDeg + (latMin / 60.0);
-                            double longitude = (double)lonDeg + (lonMin / 60.0);
+                            double latitude = latDeg + (latMin / 60.0);
+                            double longitude = lonDeg + (lonMin / 60.0);
                             // 0°0' maps to (1323, 1624), the same point as the "britain" entry.
                             // East and south increase x and y. Example: 10°30' E, 10°30' N gives x
                             // = 1323 + 149.33 → 1472 and y = 1624 − 119.47 → 1504. The cast
