@@ -271,10 +271,10 @@ public sealed class DrawingOverlay : FrameworkElement
         };
         // Tiles are 256 world units with a one-tile margin. For example, X from 300 to 900 gives
         // tiles 0 through 5.
-        var minX = Math.Max(0, (int)Math.Floor(world.Min(point => point.X) / 256d) - 1);
-        var maxX = (int)Math.Ceiling(world.Max(point => point.X) / 256d) + 1;
-        var minY = Math.Max(0, (int)Math.Floor(world.Min(point => point.Y) / 256d) - 1);
-        var maxY = (int)Math.Ceiling(world.Max(point => point.Y) / 256d) + 1;
+        var minX = Math.Max(0, (int)Math.Floor(world.Min(point => point.X) / DrawingTile.Size) - 1);
+        var maxX = (int)Math.Ceiling(world.Max(point => point.X) / DrawingTile.Size) + 1;
+        var minY = Math.Max(0, (int)Math.Floor(world.Min(point => point.Y) / DrawingTile.Size) - 1);
+        var maxY = (int)Math.Ceiling(world.Max(point => point.Y) / DrawingTile.Size) + 1;
 
         drawingContext.PushTransform(new MatrixTransform(worldToScreen));
         foreach (var layer in _service.Document.Layers.Where(layer => layer.IsVisible))
@@ -284,9 +284,9 @@ public sealed class DrawingOverlay : FrameworkElement
                 if (key.X < minX || key.X > maxX || key.Y < minY || key.Y > maxY || tile.IsEmpty()) continue;
                 // A bitmap is rebuilt from the tile's Bgra32 pixels on every render, using a
                 // stride of 4 bytes per pixel.
-                var bitmap = BitmapSource.Create(256, 256, 96, 96, PixelFormats.Bgra32, null, tile.Pixels, 256 * 4);
+                var bitmap = BitmapSource.Create(DrawingTile.Size, DrawingTile.Size, 96, 96, PixelFormats.Bgra32, null, tile.Pixels, DrawingTile.Size * DrawingTile.BytesPerPixel);
                 bitmap.Freeze();
-                drawingContext.DrawImage(bitmap, new Rect(key.X * 256, key.Y * 256, 256, 256));
+                drawingContext.DrawImage(bitmap, new Rect(key.X * DrawingTile.Size, key.Y * DrawingTile.Size, DrawingTile.Size, DrawingTile.Size));
             }
         }
 
