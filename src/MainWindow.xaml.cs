@@ -30,7 +30,7 @@ namespace UOAMClient
     /// </summary>
     public partial class MainWindow : Window
     {
-        // WM_COPYDATA constants
+        // Window message constants
         private const int WM_USER = 0x0400;
         /// <summary>
         /// These message IDs arrive on the window handle passed to SetCallbackWindowHandle. WndProc
@@ -163,7 +163,7 @@ namespace UOAMClient
         /// Only the latest preview survives. Earlier previews are overwritten before the settle
         /// timer fires.
         /// </summary>
-        private ValueTuple<int, int, int>? _pendingPreviewHouse;
+        private (int X, int Y, int Graphic)? _pendingPreviewHouse;
         private DispatcherTimer? _previewHouseSettleTimer;
         /// <summary>
         /// Preview messages must stop for this long before the last previewed house is recorded.
@@ -239,7 +239,7 @@ namespace UOAMClient
         /// </summary>
         private nint WndProc(nint hwnd, int msg, nint wParam, nint lParam, ref bool handled)
         {
-            if (msg == WM_ADD_MULTI) // WM_ADD_MULTI
+            if (msg == WM_ADD_MULTI)
             {
                 // wParam = X | (Y << 16)
                 var wVal = (uint)wParam.ToInt64();
@@ -305,7 +305,7 @@ namespace UOAMClient
                 var pending = _pendingPreviewHouse.Value;
                 // Cleared before recording, so a later tick with nothing pending does nothing.
                 _pendingPreviewHouse = null;
-                OnHouseDetected(pending.Item1, pending.Item2, pending.Item3);
+                OnHouseDetected(pending.X, pending.Y, pending.Graphic);
             }
         }
 
@@ -1530,7 +1530,7 @@ namespace UOAMClient
                     // Stopping auto-center first keeps tracking or following from pulling the view
                     // straight back.
                     StopMapAutoCenter();
-                    CenterMapOnPosition(coords.Item1, coords.Item2);
+                    CenterMapOnPosition(coords.X, coords.Y);
                 };
             }
 
@@ -2313,11 +2313,11 @@ namespace UOAMClient
             if (MapDimensions.Dimensions.TryGetValue(_currentMapIndex, out var dims))
             {
                 // Center on the middle of the map
-                CenterMapOnPosition(dims.Item1 / 2.0, dims.Item2 / 2.0);
+                CenterMapOnPosition(dims.Width / 2.0, dims.Height / 2.0);
 
                 // Force window to perfectly fit the full map at 1/8 zoom
-                double targetWidth = dims.Item1 * 0.125;
-                double targetHeight = dims.Item2 * 0.125;
+                double targetWidth = dims.Width * 0.125;
+                double targetHeight = dims.Height * 0.125;
 
                 // Ensure the window is sized EXACTLY to the full map (for 1:1 viewing)
                 double chromeWidth = this.ActualWidth - MapContainer.ActualWidth;
@@ -2389,17 +2389,9 @@ namespace UOAMClient
                 // Uncheck all other world items
                 foreach (MenuItem item in ((MenuItem)menuItem.Parent).Items)
                 {
-                    if (item is MenuItem)
+                    if (item is { IsCheckable: true })
                     {
-                        var menuItemObj = item as MenuItem;
-                        if (menuItemObj != null)
-                        {
-                            var mi = menuItemObj;
-                            if (mi.IsCheckable == true)
-                            {
-                                mi.IsChecked = false;
-                            }
-                        }
+                        item.IsChecked = false;
                     }
                 }
 
@@ -2553,7 +2545,7 @@ namespace UOAMClient
                         // update.
                         if (currentPos != null)
                         {
-                            CenterMapOnPosition(currentPos.Value.Item1, currentPos.Value.Item2);
+                            CenterMapOnPosition(currentPos.Value.x, currentPos.Value.y);
                         }
                     }
                     else
@@ -3423,11 +3415,11 @@ namespace UOAMClient
             if (longitude > 180) longitude -= 360;
 
             // Convert to degrees, minutes, seconds format
-            int latDegrees = (int)Math.Abs(longitude);
+            int lonDegrees = (int)Math.Abs(longitude);
             // Minutes are truncated, not rounded.
-            int latMinutes = (int)((Math.Abs(longitude) - latDegrees) * 60);
-            int lonDegrees = (int)Math.Abs(latitude);
-            int lonMinutes = (int)((Math.Abs(latitude) - lonDegrees) * 60);
+            int lonMinutes = (int)((Math.Abs(longitude) - lonDegrees) * 60);
+            int latDegrees = (int)Math.Abs(latitude);
+            int latMinutes = (int)((Math.Abs(latitude) - latDegrees) * 60);
 
             // Determine direction (East/West for longitude, North/South for latitude)
             char lonDirection = longitude >= 0 ? 'E' : 'W';
@@ -3438,7 +3430,7 @@ namespace UOAMClient
             string mapLabel = isIlshenar ? "(LL)" : "(B)";
             
             // Format: 55° 52'N 4° 25'W (B)
-            return $"{lonDegrees}o {lonMinutes}'{latDirection} {latDegrees}o {latMinutes}'{lonDirection} {mapLabel}";
+            return $"{latDegrees}o {latMinutes}'{latDirection} {lonDegrees}o {lonMinutes}'{lonDirection} {mapLabel}";
         }
 
         /// <summary>
@@ -3614,13 +3606,13 @@ namespace UOAMClient
             tiltMapItem.Click += (s, e) => TiltMap_Click(tiltMapItem, e);
             mapMenu.Items.Add(tiltMapItem);
 
-            var showStaticsItem = new MenuItem();
-            showStaticsItem.Header = "Show Icons";
-            showStaticsItem.InputGestureText = "Ctrl+I";
-            showStaticsItem.IsCheckable = true;
-            showStaticsItem.IsChecked = ShowIconsMenuItem.IsChecked;   // Match XAML menu
-            showStaticsItem.Click += (s, e) => { ShowIconsMenuItem.IsChecked = showStaticsItem.IsChecked; ShowIcons_Click(s, e); };
-            mapMenu.Items.Add(showStaticsItem);
+            var showIconsItem = new MenuItem();
+            showIconsItem.Header = "Show Icons";
+            showIconsItem.InputGestureText = "Ctrl+I";
+            showIconsItem.IsCheckable = true;
+            showIconsItem.IsChecked = ShowIconsMenuItem.IsChecked;   // Match XAML menu
+            showIconsItem.Click += (s, e) => { ShowIconsMenuItem.IsChecked = showIconsItem.IsChecked; ShowIcons_Click(s, e); };
+            mapMenu.Items.Add(showIconsItem);
 
             contextMenu.Items.Add(mapMenu);
 
@@ -3664,7 +3656,7 @@ namespace UOAMClient
                             _markerManagerWindow.GoToMarkerRequested += (sender, coords) =>
                             {
                                 StopMapAutoCenter();
-                                CenterMapOnPosition(coords.Item1, coords.Item2);
+                                CenterMapOnPosition(coords.X, coords.Y);
                             };
                         }
 
@@ -3854,7 +3846,7 @@ namespace UOAMClient
                 // position.
                 playerListWindow.GoToPlayerRequested += (_, args) =>
                 {
-                    StartFollowingPlayer(args.Item1, args.Item2, args.Item3);
+                    StartFollowingPlayer(args.Name, args.X, args.Y);
                 };
                 ConfigureOwnedWindow(playerListWindow);
                 playerListWindow.Show();
