@@ -24,7 +24,7 @@ public partial class HouseIconEditorWindow : Window
     /// </summary>
     private static List<HouseIconSetting> _cachedSettings = new();
     private static bool _cacheLoaded = false;
-    private static string _activeSet = "Labelers";
+    private static string _activeSet = HouseIconSetService.DefaultSet;
 
     public event EventHandler? SettingsChanged;
     public event EventHandler? IconSetChanged;
@@ -34,8 +34,8 @@ public partial class HouseIconEditorWindow : Window
         _settingsService = settingsService;
         InitializeComponent();
         
-        IconSetComboBox.Items.Add(new ComboBoxItem { Content = "Old", Tag = "Old" });
-        IconSetComboBox.Items.Add(new ComboBoxItem { Content = "Labeler's", Tag = "Labelers" });
+        IconSetComboBox.Items.Add(new ComboBoxItem { Content = "Old", Tag = HouseIconSetService.Old });
+        IconSetComboBox.Items.Add(new ComboBoxItem { Content = "Labeler's", Tag = HouseIconSetService.Labelers });
         
         string activeSet = HouseIconSetService.GetActiveSet(_settingsService);
         SelectIconSetInCombo(activeSet);
@@ -49,7 +49,7 @@ public partial class HouseIconEditorWindow : Window
     /// </summary>
     public static void InitializeForSet(string setName)
     {
-        _activeSet = setName == "Old" || setName == "Labelers" ? setName : "Labelers";
+        _activeSet = setName == HouseIconSetService.Old || setName == HouseIconSetService.Labelers ? setName : HouseIconSetService.DefaultSet;
         LoadCacheFromFile(_activeSet);
     }
 
