@@ -131,9 +131,11 @@ namespace UOAMClient.Services
 
                     // Columns are positional:
                     // X,Y,Z,Name,Type,Color,MinimumZoom,IconTiltsAndScales,ShowLabel,MultiGraphic,IconFile.
-                    // Commas inside quotes do not split, so a quoted name may hold commas; the
-                    // quotes around the name are trimmed off below.
-                    var parts = Regex.Split(line, ",(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)");
+                    // Commas inside quotes do not split. A quote opens a field only at the
+                    // line's start or after a comma and closes it only before a comma, so a
+                    // quoted name may hold commas and lone quotes; the quotes around the name
+                    // are trimmed off below.
+                    var parts = Regex.Split(line, "(?<!(?:^|,)\"(?:(?!\",).)*),");
                     if (parts.Length < 4 || !int.TryParse(parts[0], out int x) || !int.TryParse(parts[1], out int y) || !int.TryParse(parts[2], out int z))
                         continue;
 
